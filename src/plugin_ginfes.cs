@@ -1497,7 +1497,7 @@ namespace plugins
         /// caller's try block.
         /// </summary>
         public string verificaNumeroNfse(string resp, string cnpj) {
-            if (FunGenericas.CarregaParamNumeroNotaPrefeitura(cnpj) == false) {
+            if (CarregaParamNumeroNotaPrefeitura(cnpj) == false) {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(resp);
@@ -1506,7 +1506,7 @@ namespace plugins
                 if (numeroNfse != null && numeroNfse.Count > 0)
                 {
                     string nrraw = numeroNfse[0].InnerText;
-                    string nrRetorno = FunGenericas.retornaNumeroNfse(nrraw);
+                    string nrRetorno = retornaNumeroNfse(nrraw);
                     resp = resp.Replace("<Numero>" + nrraw + "</Numero>", "<Numero>" + nrRetorno + "</Numero>");
                 }
             }
