@@ -217,6 +217,7 @@ namespace plugins
 
             // Consulta Situacao
             BeltaroConsultarLoteRpsEnvio envioConsulta = new BeltaroConsultarLoteRpsEnvio();
+            envioConsulta.Ambiente = envio.Ambiente;
             envioConsulta.ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio();
             envioConsulta.ConsultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador();
             envioConsulta.ConsultarLoteRpsEnvio.Prestador.CpfCnpj = new tcCpfCnpj();
