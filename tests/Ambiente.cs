@@ -134,9 +134,9 @@ namespace tests
                 byte[] bytes = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><ns1:ConsultarLoteRpsV3Response xmlns:ns1=\"http://producao.ginfes.com.br\"><return>" +
                     System.Security.SecurityElement.Escape(retorno) + "</return></ns1:ConsultarLoteRpsV3Response></soap:Body></soap:Envelope>");
                 ctx.Response.ContentType = "text/xml; charset=utf-8";
+                ctx.Response.ContentLength64 = bytes.Length;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 ctx.Response.Close();
-                ouvinte.Stop();
             }, null);
             return url;
         }

@@ -25,10 +25,10 @@ namespace tests
             return new[] { Regex.Match(resposta, "<Protocolo>(.+)</Protocolo>").Groups[1].Value, envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero };
         }
 
-        /// <summary>Issues a lot and gives back the short number of its invoice.</summary>
-        private string EmiteNota()
+        /// <summary>Issues a lot and gives back the number of its invoice as the plug-in shows it.</summary>
+        private string EmiteNota(string cnpj = Ambiente.EMPRESA)
         {
-            string resposta = amb.EnviaSincrono(Ambiente.Lote(Ambiente.EMPRESA, rps => { }), amb.Url);
+            string resposta = amb.EnviaSincrono(Ambiente.Lote(cnpj, rps => { }), amb.Url);
             return Regex.Match(resposta, "<InfNfse><Numero>(\\d+)</Numero>").Groups[1].Value;
         }
 
@@ -87,8 +87,10 @@ namespace tests
         [Fact]
         public void ConsultarNfsePorNumeroDevolveNota()
         {
-            string numero = EmiteNota();
+            // The company that keeps the city's long number, which the plug-in shortens to query.
+            string numero = EmiteNota(Ambiente.EMPRESA_AJUSTADA);
             BeltaroConsultarNfseEnvio envio = Ambiente.Le<BeltaroConsultarNfseEnvio>("consultar-nfse.xml");
+            envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item = Ambiente.EMPRESA_AJUSTADA;
             envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = numero;
             string resposta = "";
             amb.Plugin.BeltaroConsultarNfse(envio, amb.Url, null, ref resposta);
