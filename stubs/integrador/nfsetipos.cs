@@ -243,7 +243,6 @@ namespace nfsetipos
     public class tcFaixa
     {
         public string NumeroNfseInicial;
-        public string NumeroNfseFinal;
     }
 
     public class CancelarNfseEnvio
