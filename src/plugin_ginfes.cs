@@ -142,8 +142,6 @@ namespace plugins
 
             Log.WriteLine("RESPOSTA\r\n" + resp);
 
-            doc.XmlResolver = null;
-            doc.LoadXml(resp);
             XmlDocument doc_resposta = new XmlDocument();
             doc_resposta.XmlResolver = null;
             XmlNodeList retorno = null;
@@ -156,6 +154,8 @@ namespace plugins
 
             try
            {
+                doc.XmlResolver = null;
+                doc.LoadXml(resp);
                 doc_resposta.LoadXml(resp);
                 retorno = doc_resposta.GetElementsByTagName("Protocolo", "*");
                 numeroLote = doc_resposta.GetElementsByTagName("NumeroLote", "*");
@@ -357,6 +357,7 @@ namespace plugins
                 resp = svc.ConsultarLoteRpsV3(CABECALHO, sXmlArquivo);
             }
             gsXmlPrefeitura = resp;
+            gsNumeroNota = "";
             Log.WriteLine("RESPOSTA\r\n" + resp);
 
             try
@@ -394,9 +395,8 @@ namespace plugins
                 resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_ginfes</Mensagem><Correcao>"+e.Message+"</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
             }
 
-            // gsNumeroNota is an instance field set by MontaCompNfse or MontaRetCancelamento,
-            // possibly in an earlier call, so the XML saved here can be tied to a number from a
-            // previous operation on the same instance.
+            // gsNumeroNota is cleared when the reply arrives and set by MontaCompNfse, so the XML
+            // is saved only under the number of this reply's invoice.
             if (gsNumeroNota != "")
             {
                 nfsecomum.GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
@@ -487,15 +487,16 @@ namespace plugins
                 resp = svc.ConsultarNfsePorRpsV3(CABECALHO, sXmlArquivo);
             }
             gsXmlPrefeitura = resp;
+            gsNumeroNota = "";
             Log.WriteLine("RESPOSTA\r\n" + resp);
 
             // Strips the p: and p1: prefixes by plain text replacement. Any text that happens to
             // contain "p:" is altered as well.
             resp = resp.Replace("p:", "").Replace("p1:", "");
-            resp = verificaNumeroNfse(resp, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
 
             try
             {
+                resp = verificaNumeroNfse(resp, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
@@ -623,6 +624,7 @@ namespace plugins
                 resp = svc.ConsultarNfseV3(CABECALHO, sXmlArquivo);
             }
             gsXmlPrefeitura = resp;
+            gsNumeroNota = "";
             Log.WriteLine("RESPOSTA\r\n" + resp);
 
             try
@@ -776,6 +778,7 @@ namespace plugins
                 resp = svc.CancelarNfseV3(CABECALHO, sXmlArquivo);
             }
             gsXmlPrefeitura = resp;
+            gsNumeroNota = "";
             Log.WriteLine("RESPOSTA\r\n" + resp);
 
             // Replies with ns3 or ns4 prefixes are reduced to a bare CancelarNfseResposta. This
@@ -1494,8 +1497,8 @@ namespace plugins
         /// <summary>
         /// When the prefeitura-number option is off, shortens the first Numero in the reply by text
         /// replacement. Every identical &lt;Numero&gt; element with the same raw text is replaced
-        /// as well. This runs before parsing, so a malformed reply throws here, outside the
-        /// caller's try block.
+        /// as well. This runs before parsing, inside the caller's try block, so a malformed reply
+        /// becomes its E99 reply.
         /// </summary>
         public string verificaNumeroNfse(string resp, string cnpj) {
             if (CarregaParamNumeroNotaPrefeitura(cnpj) == false) {
@@ -1598,7 +1601,7 @@ namespace plugins
             string resp = "";
             // The two branches differ only in whether the number is shortened; gsNumeroNota
             // receives the unshortened request number in both.
-            if (CarregaParamNumeroNotaPrefeitura(cnpj) == true)
+            if (CarregaParamNumeroNotaPrefeitura(cnpj) == false)
             {
                 gsNumeroNota = numero;
                 resp = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + retornaNumeroNfse(numero) + "</Numero><CpfCnpj><Cnpj>" + cnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";

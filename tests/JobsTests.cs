@@ -69,6 +69,10 @@ namespace tests
             amb.Plugin.BeltaroConsultarLoteRps(envio, amb.Url, amb.Certificado, ref resposta);
             Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse>", resposta);
             Assert.Contains("<IdentificacaoRps><Numero>" + lote[1] + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>", resposta);
+            // A later query of the same plug-in that finds no lot saves nothing over that XML.
+            envio.ConsultarLoteRpsEnvio.Protocolo = "0";
+            amb.Plugin.BeltaroConsultarLoteRps(envio, amb.Url, amb.Certificado, ref resposta);
+            Assert.Contains("<Situacao>3</Situacao>", resposta);
             Assert.Contains("<ConsultarLoteRpsResposta xmlns=\"http://www.ginfes.com.br/servico_consultar_lote_rps_resposta_v03.xsd\"><ListaNfse>", File.ReadAllText(Assert.Single(Ambiente.XmlsPrefeitura(Ambiente.EMPRESA))));
         }
 
@@ -109,6 +113,13 @@ namespace tests
 
             amb.Plugin.BeltaroCancelarNfse(envio, amb.Url, amb.Certificado, ref resposta);
             Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E79</Codigo><Mensagem>NFS-e ja cancelada</Mensagem>", resposta);
+
+            // The company that keeps the city's long number gets it back in the confirmation.
+            string numeroLongo = EmiteNota(Ambiente.EMPRESA_AJUSTADA);
+            envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = Ambiente.EMPRESA_AJUSTADA;
+            envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numeroLongo;
+            amb.Plugin.BeltaroCancelarNfse(envio, amb.Url, amb.Certificado, ref resposta);
+            Assert.Contains("<IdentificacaoNfse><Numero>" + numeroLongo + "</Numero><CpfCnpj><Cnpj>" + Ambiente.EMPRESA_AJUSTADA + "</Cnpj>", resposta);
         }
     }
 }
