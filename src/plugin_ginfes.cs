@@ -197,7 +197,7 @@ namespace plugins
         /// </summary>
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
-            Log.WriteLine("plugin_ginfes BeltaroEnviarLoteRpsSincrono v24 27/07/2023");
+            Log.WriteLine("plugin_ginfes BeltaroEnviarLoteRpsSincrono "+VERSAO);
 
             BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
 
