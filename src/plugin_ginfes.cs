@@ -171,16 +171,16 @@ namespace plugins
                }
                 else if (mensagemRetorno != null && mensagemRetorno.Count > 0)
                {
-                   string codigoCell = "";
+                   string msgRetorno = "";
                    foreach (XmlNode node in mensagemRetorno)
                    {
                        // Code, message and correction are read by child position, so a
                        // MensagemRetorno missing its third child throws. That exception then
                        // becomes the E99 reply.
-                       codigoCell += "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                       msgRetorno += "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
                    }
 
-                   resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + codigoCell + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                   resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + msgRetorno + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                }
            }
            catch (Exception ex)
@@ -211,9 +211,9 @@ namespace plugins
 
             // 11 is the length of "<Protocolo>"; the Substring call takes the text between that
             // tag and its closing tag.
-            int nIniProtocolo = resposta.IndexOf("<Protocolo>") + 11;
-            int nFimProtocolo = resposta.IndexOf("</Protocolo>");
-            string sProtocolo = resposta.Substring(nIniProtocolo, nFimProtocolo - nIniProtocolo);
+            int nIni = resposta.IndexOf("<Protocolo>") + 11;
+            int nFim = resposta.IndexOf("</Protocolo>");
+            string sProtocolo = resposta.Substring(nIni, nFim - nIni);
 
             // Consulta Situacao
             BeltaroConsultarLoteRpsEnvio envioConsulta = new BeltaroConsultarLoteRpsEnvio();
@@ -233,9 +233,9 @@ namespace plugins
 
                 // 10 is the length of "<Situacao>". A status reply without that tag makes
                 // Substring throw.
-                nIniProtocolo = resposta.IndexOf("<Situacao>") + 10;
-                nFimProtocolo = resposta.IndexOf("</Situacao>");
-                sSituacao = resposta.Substring(nIniProtocolo, nFimProtocolo - nIniProtocolo);
+                nIni = resposta.IndexOf("<Situacao>") + 10;
+                nFim = resposta.IndexOf("</Situacao>");
+                sSituacao = resposta.Substring(nIni, nFim - nIni);
 
                 Log.WriteLine("Situacao: " + sSituacao);
                 // 3 and 4 end the polling. 1 and 2 continue it, and after the last attempt they
@@ -1134,10 +1134,10 @@ namespace plugins
                 if (origValores.OutrasRetencoes <= 0) destValores.OutrasRetencoesSpecified = false;
 
                 destServico.ItemListaServico = origServico.ItemListaServico;
-                string sGerouCnae = FunGenericas.BuscaComplementosConfigurador(envioOrig.LoteRps.CpfCnpj.Item, "EnviaCnae");
+                string sEnviaCnae = FunGenericas.BuscaComplementosConfigurador(envioOrig.LoteRps.CpfCnpj.Item, "EnviaCnae");
                 // The comparison is case-sensitive, so only the exact text "nao" suppresses the
                 // CNAE tag.
-                if (sGerouCnae.Equals("nao"))
+                if (sEnviaCnae.Equals("nao"))
                 {
                     Log.WriteLine("NÃO CRIA TAG CNAE");
                     destServico.CodigoCnaeSpecified = false;
@@ -1773,8 +1773,8 @@ namespace plugins
         {
             // Zero returns at once, skipping the format and parse round trip.
             if (pdValor == 0) return 0;
-            string Valor = pdValor.ToString("N2");
-            return Convert.ToDecimal(Valor);
+            string sValor = pdValor.ToString("N2");
+            return Convert.ToDecimal(sValor);
         }
     }
     
