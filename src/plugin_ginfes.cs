@@ -1062,7 +1062,7 @@ namespace plugins
 
                 // Withheld ISS equals ValorIss only when IssRetido is 1; any other value sends
                 // zero.
-                if (origServico.IssRetido == (sbyte)1)
+                if (origServico.IssRetido == 1)
                 {
                     destValores.ValorIssRetidoSpecified = true;
                     destValores.ValorIssRetido = FormataDecimal(destValores.ValorIss);
@@ -1376,7 +1376,7 @@ namespace plugins
             }
 
             declaracao.Rps.DataEmissao = nfseOrig.DataEmissaoRps;
-            declaracao.Rps.Status = (sbyte)1;
+            declaracao.Rps.Status = 1;
             declaracao.Rps.RpsSubstituido = null;
 
             declaracao.Competencia = nfseOrig.Competencia;
@@ -1420,19 +1420,19 @@ namespace plugins
             {
                 case 1: // Exigível
                 case 2:
-                    servicoDest.ExigibilidadeISS = (sbyte)1;
+                    servicoDest.ExigibilidadeISS = 1;
                     break;
                 case 3: // Isenção
-                    servicoDest.ExigibilidadeISS = (sbyte)3;
+                    servicoDest.ExigibilidadeISS = 3;
                     break;
                 case 4: // Imunidade
-                    servicoDest.ExigibilidadeISS = (sbyte)5;
+                    servicoDest.ExigibilidadeISS = 5;
                     break;
                 case 5: // Exigibilidade Susp. Dec.J/P
-                    servicoDest.ExigibilidadeISS = (sbyte)6;
+                    servicoDest.ExigibilidadeISS = 6;
                     break;
                 case 6: // Exigibilidade Susp. P.Judicial
-                    servicoDest.ExigibilidadeISS = (sbyte)7;
+                    servicoDest.ExigibilidadeISS = 7;
                     break;
             }
             servicoDest.MunicipioIncidenciaSpecified = false;
@@ -1444,7 +1444,7 @@ namespace plugins
                 declaracao.Prestador.CpfCnpj = new tcCpfCnpj();
                 // The provider is always marked as CNPJ, since the city structure only carries
                 // Cnpj.
-                declaracao.Prestador.CpfCnpj.ItemElementName = (nfsetipos.ItemChoiceType)ItemChoiceType.Cnpj;
+                declaracao.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
                 declaracao.Prestador.CpfCnpj.Item = nfseOrig.PrestadorServico.IdentificacaoPrestador.Cnpj;
                 declaracao.Prestador.InscricaoMunicipal = nfseOrig.PrestadorServico.IdentificacaoPrestador.InscricaoMunicipal;
             }
@@ -1453,7 +1453,7 @@ namespace plugins
                 declaracao.Tomador = new nfsetipos.tcDadosTomador();
                 declaracao.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
                 declaracao.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                declaracao.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfsetipos.ItemChoiceType)(nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName == consultar_lote_rps_resposta_v03.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf);
+                declaracao.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName == consultar_lote_rps_resposta_v03.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf);
                 declaracao.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.Item;
                 declaracao.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrig.TomadorServico.IdentificacaoTomador.InscricaoMunicipal;
                 declaracao.Tomador.RazaoSocial = nfseOrig.TomadorServico.RazaoSocial;
@@ -1482,7 +1482,7 @@ namespace plugins
                 declaracao.Intermediario = new nfsetipos.tcDadosIntermediario();
                 declaracao.Intermediario.IdentificacaoIntermediario = new nfsetipos.tcIdentificacaoIntermediario();
                 declaracao.Intermediario.IdentificacaoIntermediario.CpfCnpj = new tcCpfCnpj();
-                declaracao.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = (nfsetipos.ItemChoiceType)(nfseOrig.IntermediarioServico.CpfCnpj.ItemElementName == consultar_lote_rps_resposta_v03.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf);
+                declaracao.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = (nfseOrig.IntermediarioServico.CpfCnpj.ItemElementName == consultar_lote_rps_resposta_v03.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf);
                 declaracao.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item = nfseOrig.IntermediarioServico.CpfCnpj.Item;
                 declaracao.Intermediario.IdentificacaoIntermediario.InscricaoMunicipal = nfseOrig.IntermediarioServico.InscricaoMunicipal;
                 declaracao.Intermediario.RazaoSocial = nfseOrig.IntermediarioServico.RazaoSocial;
