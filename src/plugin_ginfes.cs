@@ -366,8 +366,7 @@ namespace plugins
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(resp);
-                XmlNodeList respNfse = null;
-                respNfse = xmlDoc.GetElementsByTagName("ListaNfse", "*");
+                XmlNodeList respNfse = xmlDoc.GetElementsByTagName("ListaNfse", "*");
                 if (respNfse != null && respNfse.Count > 0)
                 {
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + MontaCompNfse(resp, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item) + "</ListaNfse></ConsultarLoteRpsResposta>";
@@ -501,8 +500,7 @@ namespace plugins
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(resp);
-                XmlNodeList respNfse = null;
-                respNfse = xmlDoc.GetElementsByTagName("CompNfse", "*");
+                XmlNodeList respNfse = xmlDoc.GetElementsByTagName("CompNfse", "*");
                 if (respNfse != null && respNfse.Count > 0)
                 {
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + MontaCompNfse(resp, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item) + "</ConsultarNfseRpsResposta>";
@@ -633,8 +631,7 @@ namespace plugins
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(resp);
-                XmlNodeList respNfse = null;
-                respNfse = xmlDoc.GetElementsByTagName("ListaNfse", "*");
+                XmlNodeList respNfse = xmlDoc.GetElementsByTagName("ListaNfse", "*");
                 if (respNfse != null && respNfse.Count > 0)
                 {
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse>" + MontaCompNfse(resp, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item) + "</ListaNfse></ConsultarNfseFaixaResposta>";
@@ -1041,16 +1038,14 @@ namespace plugins
                 }
 
 
-                decimal pdDecimal;
                 // The standard rate is a percentage while the city expects a fraction. 5 becomes
                 // 0.05, written with up to four decimals and a dot separator.
-                pdDecimal = origValores.Aliquota / 100;
-                destValores.Aliquota = pdDecimal.ToString("#0.####").Replace(",", ".");
+                destValores.Aliquota = (origValores.Aliquota / 100).ToString("#0.####").Replace(",", ".");
                 destValores.AliquotaSpecified = origValores.AliquotaSpecified;
 
                 // A Simples Nacional provider with zero ISS may replace the rate with the literal
                 // SimplesNacAliqISS setting, sent as written without any conversion.
-                if (destRps.OptanteSimplesNacional.Equals((sbyte)1) && destValores.ValorIss.Equals((decimal)0))
+                if (destRps.OptanteSimplesNacional == 1 && destValores.ValorIss == 0)
                 {
                     string simplesAliqISS = Funcoes.FunGenericas.BuscaComplementosConfigurador(envioOrig.LoteRps.CpfCnpj.Item, "SimplesNacAliqISS");
                     if (!string.IsNullOrEmpty(simplesAliqISS))
@@ -1505,8 +1500,7 @@ namespace plugins
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(resp);
-                XmlNodeList numeroNfse = null;
-                numeroNfse = xmlDoc.GetElementsByTagName("Numero", "*");
+                XmlNodeList numeroNfse = xmlDoc.GetElementsByTagName("Numero", "*");
                 if (numeroNfse != null && numeroNfse.Count > 0)
                 {
                     string nrraw = numeroNfse[0].InnerText;
@@ -1608,7 +1602,7 @@ namespace plugins
             }
             else {
                 gsNumeroNota = numero;
-                resp = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + (numero) + "</Numero><CpfCnpj><Cnpj>" + cnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
+                resp = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numero + "</Numero><CpfCnpj><Cnpj>" + cnpj + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal><CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>2</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataHora + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
             }
             return resp;
         }
@@ -1729,7 +1723,7 @@ namespace plugins
                 }
             }
 
-            return ((numNotaPref.Equals("s")) ? true : false);
+            return numNotaPref.Equals("s");
         }
         /// <summary>
         /// Normalises an invoice number to a plain integer string. Input longer than 11 characters
