@@ -926,8 +926,8 @@ namespace plugins
                 int origem = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
                 int destino = infDeclaracaoPrestacaoServico.Servico.CodigoMunicipio;
 
-                // Maps ExigibilidadeISS to the city's NaturezaOperacao. Export (4) is sent as 1 as
-                // the existing comment states. Values outside 1 to 7 leave NaturezaOperacao at its
+                // Maps ExigibilidadeISS to the city's NaturezaOperacao. Export (4) is sent as 1,
+                // since the city has no code 7. Values outside 1 to 7 leave NaturezaOperacao at its
                 // default.
                 switch (origServico.ExigibilidadeISS)
                 {
@@ -1693,9 +1693,8 @@ namespace plugins
         /// <summary>
         /// Reads integrador_nfse.xml from the current working directory on every call. It returns
         /// true only when the entry whose first child text equals the given CNPJ has a
-        /// numeroNotaPrefeitura sibling with the exact text "s". A missing file, a missing entry or
-        /// any other value affects the return as the code dictates: a missing file throws, and
-        /// anything else returns false.
+        /// numeroNotaPrefeitura sibling with the exact text "s". A missing file throws; a missing
+        /// entry or any other value returns false.
         /// </summary>
         public static bool CarregaParamNumeroNotaPrefeitura(string cnpj)
         {
